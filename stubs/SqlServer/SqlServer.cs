@@ -78,12 +78,14 @@ namespace Stubs
                     List<byte> reply = new List<byte>();
                     if (header[0] == 0x12)
                     {
+                        // VERSION, and ENCRYPTION not supported: nothing is encrypted
                         reply.AddRange(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2 });
                     }
                     else if (header[0] == 0x10)
                     {
                         login = Text(data, BitConverter.ToUInt16(data, 40), 2 * BitConverter.ToUInt16(data, 42));
                         database = Text(data, BitConverter.ToUInt16(data, 68), 2 * BitConverter.ToUInt16(data, 70));
+                        // LOGINACK of TDS 7.4, ENVCHANGE of the collation, DONE
                         reply.AddRange(new byte[] { 0xAD, 10, 0, 1, 0x74, 0, 0, 4, 0, 16, 0, 0, 0, 0xE3, 8, 0, 7, 5 });
                         reply.AddRange(Collation.Concat(new byte[] { 0, 0xFD }).Concat(new byte[12]));
                     }

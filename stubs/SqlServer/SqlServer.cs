@@ -85,6 +85,7 @@ namespace Stubs
                     {
                         login = Text(data, BitConverter.ToUInt16(data, 40), 2 * BitConverter.ToUInt16(data, 42));
                         database = Text(data, BitConverter.ToUInt16(data, 68), 2 * BitConverter.ToUInt16(data, 70));
+                        database = database == "" ? "master" : database;
                         // LOGINACK of TDS 7.4, ENVCHANGE of the collation, DONE
                         reply.AddRange(new byte[] { 0xAD, 10, 0, 1, 0x74, 0, 0, 4, 0, 16, 0, 0, 0, 0xE3, 8, 0, 7, 5 });
                         reply.AddRange(Collation.Concat(new byte[] { 0, 0xFD }).Concat(new byte[12]));
@@ -107,7 +108,7 @@ namespace Stubs
                                 at += length == 0xFFFF ? 0 : length;
                             }
                         }
-                        reply.AddRange(Answer(values[0], values.ElementAtOrDefault(2), login, database == "" ? "master" : database));
+                        reply.AddRange(Answer(values[0], values.ElementAtOrDefault(2), login, database));
                     }
                     stream.Write(new byte[] { 4, 1, (byte)((reply.Count + 8) >> 8), (byte)(reply.Count + 8), 0, 0, 1, 0 }.Concat(reply).ToArray());
                 }

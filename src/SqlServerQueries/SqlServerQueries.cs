@@ -25,7 +25,7 @@ SELECT	TOP 1 1
 FROM	sys.fn_my_permissions(NULL, 'SERVER')
 WHERE	permission_name = 'ALTER ANY LOGIN'";
 
-        private const string CollationCommandFormatString = "select COUNT(*) from fn_helpcollations() where name = @collation";
+        private const string CollationCommand = "select COUNT(*) from fn_helpcollations() where name = @collation";
 
         private const string DatabaseOwnerCommand = @"
 SELECT	TOP 1 1
@@ -137,7 +137,7 @@ ORDER BY [VersionID]";
             {
                 connection.Open();
 
-                using (SqlCommand command = new SqlCommand(CollationCommandFormatString, connection))
+                using (SqlCommand command = new SqlCommand(CollationCommand, connection))
                 {
                     command.Parameters.AddWithValue("@collation", (object)collation ?? DBNull.Value);
                     bool checksPassed = (int)command.ExecuteScalar() > 0;

@@ -60,12 +60,10 @@ ORDER BY [VersionID]";
             {
                 connection.Open();
 
-                string command = DatabaseExistsCommand;
-
-                using (SqlCommand sqlCommand = new SqlCommand(command, connection))
+                using (SqlCommand command = new SqlCommand(DatabaseExistsCommand, connection))
                 {
-                    sqlCommand.Parameters.AddWithValue("@databaseName", (object)databaseName ?? DBNull.Value);
-                    object executeResult = sqlCommand.ExecuteScalar();
+                    command.Parameters.AddWithValue("@databaseName", (object)databaseName ?? DBNull.Value);
+                    object executeResult = command.ExecuteScalar();
                     if (executeResult != null)
                     {
                         return true;
@@ -204,9 +202,7 @@ ORDER BY [VersionID]";
 
                 using (SqlCommand command = new SqlCommand(dbVersionCommand, connection))
                 {
-                    string readResult = command.ExecuteScalar().ToString();
-
-                    return readResult;
+                    return command.ExecuteScalar().ToString();
                 }
             }
         }

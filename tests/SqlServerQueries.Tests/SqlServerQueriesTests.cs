@@ -12,7 +12,7 @@ namespace Telerik.SqlServerQueries.Tests
 
         private static string Connection(string login, string database = "master")
         {
-            return "Data Source=127.0.0.1," + Port + ";Initial Catalog=" + database + ";User ID=" + login + "";
+            return "Data Source=127.0.0.1," + Port + ";Initial Catalog=" + database + ";User ID=" + login;
         }
 
         [Fact]
